@@ -24,5 +24,5 @@ public interface IJalnotiaLogSource
     /// </param>
     /// <param name="cancellationToken">Ends the stream.</param>
     public IAsyncEnumerable<JalnotiaLogTailItem> TailAsync(
-        LogQuery query, string cursor, CancellationToken cancellationToken);
+        LogQuery query, string? cursor, CancellationToken cancellationToken);
 }

@@ -32,13 +32,13 @@ public sealed class RedisLogSource : IJalnotiaLogSource
     // Page the stream in chunks instead of materialising all of it.
     const int PageSize = 500;
 
-    readonly System.Func<IConnectionMultiplexer> _factory;
+    readonly System.Func<IConnectionMultiplexer?> _factory;
     readonly string _prefix;
     IConnectionMultiplexer? _multiplexer;
     System.DateTime _appsRefreshedAt = System.DateTime.MinValue;
     string[] _cachedApps = System.Array.Empty<string>();
 
-    public RedisLogSource(System.Func<IConnectionMultiplexer> factory, string keyPrefix)
+    public RedisLogSource(System.Func<IConnectionMultiplexer?> factory, string keyPrefix)
     {
         _factory = factory;
         _prefix = keyPrefix;
