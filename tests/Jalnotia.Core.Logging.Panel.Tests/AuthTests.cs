@@ -140,9 +140,9 @@ public class AuthTests
     }
 
     [Fact]
-    public void MappingWithoutThePanelServicesFailsAtStartup()
+    public async Task MappingWithoutThePanelServicesFailsAtStartup()
     {
-        var app = WebApplication.CreateBuilder().Build();
+        await using var app = WebApplication.CreateBuilder().Build();
         Assert.Throws<InvalidOperationException>(() => app.MapJalnotiaLogs());
     }
 
