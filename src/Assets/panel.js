@@ -106,7 +106,7 @@
 	function search() {
 		status.textContent = 'Searching…';
 		return api('logs?' + query()).then(function (page) {
-			results.replaceChildren.apply(results, page.events.map(row));
+			results.replaceChildren(...page.events.map(row));
 			status.textContent = page.events.length + ' records from ' + (page.source || 'no source')
 				+ (page.truncated ? ' (truncated at the limit: narrow the filters or raise it)' : '');
 		}).catch(fail);
@@ -115,8 +115,7 @@
 	function openTrace(traceId) {
 		api('trace/' + encodeURIComponent(traceId)).then(function (trace) {
 			document.getElementById('trace-id').textContent = traceId;
-			document.getElementById('trace-results').replaceChildren.apply(
-				document.getElementById('trace-results'), trace.events.map(row));
+			document.getElementById('trace-results').replaceChildren(...trace.events.map(row));
 			const section = document.getElementById('trace');
 			section.hidden = false;
 			section.scrollIntoView();
