@@ -114,20 +114,14 @@ public sealed class FileSourceTests : IDisposable
     [Fact]
     public async Task ASinkInThisProcessWinsOverTheDirectoryVariable()
     {
-        var other = Directory.CreateTempSubdirectory("panel-sink-").FullName;
+        // A folder inside the test's own, which the source does not descend into.
+        var other = Directory.CreateDirectory(Path.Combine(_directory, "sink")).FullName;
         File.WriteAllLines(Path.Combine(other, "sink-20261213.ndjson"), new[] { Event("2026-12-13T10:00:00Z", "sink", LogLevel.Information, "from the sink") });
-        try
-        {
-            await using var host = await PanelHost.StartSignedInAsync(
-                PanelHost.Settings(("PEACHLOGS_FILE_DIRECTORY", _directory)),
-                services => services.AddSingleton(new FileLogSink(other)));
+        await using var host = await PanelHost.StartSignedInAsync(
+            PanelHost.Settings(("PEACHLOGS_FILE_DIRECTORY", _directory)),
+            services => services.AddSingleton(new FileLogSink(other)));
 
-            Assert.Equal(new[] { "from the sink" }, await host.MessagesAsync("/api/logs"));
-        }
-        finally
-        {
-            Directory.Delete(other, recursive: true);
-        }
+        Assert.Equal(new[] { "from the sink" }, await host.MessagesAsync("/api/logs"));
     }
 
     [Fact]
@@ -135,7 +129,7 @@ public sealed class FileSourceTests : IDisposable
     {
         // An empty directory is no source, and a memory sink without its options adds none.
         await using var host = await PanelHost.StartSignedInAsync(
-            PanelHost.Settings(("PEACHLOGS_FILE_DIRECTORY", Directory.CreateTempSubdirectory("panel-empty-").FullName)),
+            PanelHost.Settings(("PEACHLOGS_FILE_DIRECTORY", Directory.CreateDirectory(Path.Combine(_directory, "empty")).FullName)),
             services => services.AddSingleton(new MemoryLogSink(8)));
 
         var context = await host.GetJsonAsync("/api/context");
