@@ -28,6 +28,8 @@ public sealed class JalnotiaLogsAccountStore
     /// </summary>
     private readonly ConcurrentDictionary<string, Attempts> _failures =
         new();
+    /// <summary>Checked in place of an unknown username's hash, so it pays for PBKDF2 too.</summary>
+    private static readonly string UnknownUserHash = JalnotiaLogsPasswordHasher.Hash(Guid.NewGuid().ToString());
     /// <param name="options">The resolved options snapshot.</param>
     public JalnotiaLogsAccountStore(JalnotiaLogsOptions options)
     {
@@ -131,9 +133,9 @@ public sealed class JalnotiaLogsAccountStore
         }
 
         // An unknown username and a wrong password take the same path, so the response does not
-        // reveal which was wrong; only a known username pays for PBKDF2.
+        // reveal which was wrong; '|' runs both halves, so an unknown username pays for PBKDF2 too.
         if (!_accounts.TryGetValue(username, out var account)
-            || !JalnotiaLogsPasswordHasher.Verify(account.PasswordHash, password))
+            | !JalnotiaLogsPasswordHasher.Verify(account?.PasswordHash ?? UnknownUserHash, password))
         {
             RecordFailure(key);
             return null;

@@ -112,6 +112,28 @@ public class AuthTests
     }
 
     [Fact]
+    public void AnUnknownUsernameCostsAsMuchAsAWrongPassword()
+    {
+        var options = new JalnotiaLogsOptions();
+        options.Accounts.Add(new JalnotiaLogsAccount { Username = "admin", PasswordHash = PanelHost.PasswordHash });
+        var store = new JalnotiaLogsAccountStore(options);
+
+        TimeSpan Time(string username)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Null(store.Validate(username, "wrong", IPAddress.Loopback));
+            return watch.Elapsed;
+        }
+
+        // Both paths once first, so neither measure includes warming up.
+        Time("admin");
+        Time("nobody");
+        var wrongPassword = Time("admin");
+        var unknownUsername = Time("nobody");
+        Assert.True(unknownUsername > wrongPassword / 4, $"unknown username {unknownUsername}, wrong password {wrongPassword}");
+    }
+
+    [Fact]
     public async Task ThePanelCanBeMountedElsewhereOrAtTheRoot()
     {
         await using (var host = await PanelHost.StartAsync(PanelHost.Settings(), mount: " internal/logs/ "))
