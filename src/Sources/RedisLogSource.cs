@@ -68,16 +68,29 @@ public sealed class RedisLogSource : IJalnotiaLogSource
         var database = Database();
         if (database is null) return System.Array.Empty<JalnotiaLogApp>();
 
-        var names = await database.SetMembersAsync(AppsKey).ConfigureAwait(false);
+        RedisValue[] names;
+        HashEntry[] registry;
+        try
+        {
+            names = await database.SetMembersAsync(AppsKey).ConfigureAwait(false);
+            // The instance registry is how "this replica is down" gets rendered.
+            registry = await database.HashGetAllAsync(InstancesKey).ConfigureAwait(false);
+        }
+        catch (System.Exception ex) when (ex is RedisException or System.TimeoutException)
+        {
+            // An outage after the connected check also reads as no apps, like every other read here.
+            JalnotiaLogDiagnostics.ReportThrottled("panel-redis-apps", $"log panel could not list apps: {ex.Message}");
+            return System.Array.Empty<JalnotiaLogApp>();
+        }
+
         // App names compare case-insensitively, so names differing only by case collapse into one
         // entry.
         var byName = names
             .Select(n => n.ToString())
             .Where(n => !string.IsNullOrEmpty(n))
+            .DistinctBy(n => n, System.StringComparer.OrdinalIgnoreCase)
             .ToDictionary(n => n, n => new JalnotiaLogApp { Name = n }, System.StringComparer.OrdinalIgnoreCase);
 
-        // The instance registry is how "this replica is down" gets rendered.
-        var registry = await database.HashGetAllAsync(InstancesKey).ConfigureAwait(false);
         foreach (var entry in registry)
         {
             // Registry keys split at the first '|', so the app part can't contain '|' but the

@@ -36,7 +36,8 @@ public sealed class RedisSourceTests : IDisposable
     [Fact]
     public async Task ContextTellsAliveFromDownInstancesAndListsTheirEnvironments()
     {
-        await _db.SetAddAsync(_prefix + ":apps", "worker");
+        // Names that differ only in case are one app.
+        await _db.SetAddAsync(_prefix + ":apps", new RedisValue[] { "worker", "WORKER" });
         await _db.HashSetAsync(_prefix + ":instances", new HashEntry[]
         {
             new("web|web-1", $"{DateTime.UtcNow.Ticks}|prod"),
@@ -49,7 +50,7 @@ public sealed class RedisSourceTests : IDisposable
 
         Assert.Equal("redis", context.GetProperty("currentSource").GetString());
         var apps = context.GetProperty("apps").EnumerateArray().ToDictionary(a => a.GetProperty("name").GetString()!);
-        Assert.Equal(new[] { "web", "worker" }, apps.Keys);
+        Assert.Equal(new[] { "web", "worker" }, apps.Keys.Select(k => k.ToLowerInvariant()));
         var alive = apps["web"].GetProperty("instances").EnumerateArray()
             .ToDictionary(i => i.GetProperty("name").GetString()!, i => i.GetProperty("alive").GetBoolean());
         Assert.Equal(new Dictionary<string, bool> { ["web-1"] = true, ["web-2"] = false, ["web-3"] = false }, alive);
