@@ -80,15 +80,17 @@ public sealed class FileLogSource : IJalnotiaLogSource
 	public async IAsyncEnumerable<JalnotiaLogTailItem> TailAsync(
 		LogQuery query, string? cursor, [EnumeratorCancellation] CancellationToken cancellationToken)
 	{
-		// A null or empty cursor yields no path, so the first poll starts at the current end of
-		// the active file.
-		var position = FileCursor.Parse(cursor);
+		// A null or empty cursor holds no app, so the first poll starts each app at the current end
+		// of its active file. The cursor keeps one file position per app.
+		var positions = TailCursor.Parse(cursor);
+		// A file without a date in its name is not rotated, so it is followed on its own.
+		static string Key(string path) => AppNameFrom(Path.GetFileNameWithoutExtension(path)) ?? path;
 		while (!cancellationToken.IsCancellationRequested)
 		{
-			// The newest file is the live one; the listing is repeated every poll so a new day's
-			// file is picked up.
-			var active = NewestFirst().FirstOrDefault();
-			if (active == null)
+			// The newest file of each app is its live one; the listing is repeated every poll so a
+			// new day's file is picked up.
+			var actives = NewestFirst().DistinctBy(Key, StringComparer.OrdinalIgnoreCase).ToList();
+			if (actives.Count == 0)
 			{
 				try
 				{
@@ -100,24 +102,40 @@ public sealed class FileLogSource : IJalnotiaLogSource
 				}
 				continue;
 			}
-			// A file the cursor does not name is followed from its current end, not replayed from offset 0.
-			if (position.Path != active)
+
+			var lines = new List<string>();
+			foreach (var active in actives)
 			{
-				position = new FileCursor(active, await LengthAsync(active).ConfigureAwait(false));
+				var app = Key(active);
+				var position = FileCursor.Parse(positions.GetValueOrDefault(app));
+				// A file the cursor does not name is followed from its current end, not replayed from
+				// offset 0, unless it replaces the app's earlier file: then the rest of that file is
+				// read first and the new one from its start.
+				if (position.Path != active)
+				{
+					if (position.Path != null)
+					{
+						lines.AddRange((await ReadFromAsync(position.Path, position.Offset, cancellationToken).ConfigureAwait(false)).Lines);
+					}
+					position = new FileCursor(active, position.Path != null ? 0 : await LengthAsync(active).ConfigureAwait(false));
+				}
+
+				var (read, next) = await ReadFromAsync(active, position.Offset, cancellationToken).ConfigureAwait(false);
+				lines.AddRange(read);
+				// The offset is stored before the lines are yielded, so a cursor never points back
+				// into lines already handed out.
+				positions[app] = (position with { Offset = next }).Write();
 			}
 
-			var (lines, next) = await ReadFromAsync(active, position.Offset, cancellationToken).ConfigureAwait(false);
-			// The offset is stored before the lines are yielded, so a cursor never points back
-			// into lines already handed out.
-			position = position with { Offset = next };
+			var batch = TailCursor.Write(positions);
 			foreach (var line in lines)
 			{
 				var evt = JalnotiaLogSerializer.Deserialize(line);
 				if (evt != null && query.Matches(evt))
 				{
-					// Every item from one poll carries the same cursor, the offset after the whole
+					// Every item from one poll carries the same cursor, the offsets after the whole
 					// batch, not after that line.
-					yield return new JalnotiaLogTailItem(evt, position.Write());
+					yield return new JalnotiaLogTailItem(evt, batch);
 				}
 			}
 
@@ -302,7 +320,7 @@ internal readonly record struct FileCursor(string? Path, long Offset)
 			var text = Encoding.UTF8.GetString(Convert.FromBase64String(cursor));
 			var bar = text.IndexOf('|');
 			// bar > 0 requires at least one offset character; a malformed cursor falls back to no
-			// position, which starts at the end of the active file.
+			// position, which starts at the end of the app's active file.
 			if (bar > 0 && long.TryParse(text[..bar], out var offset))
 			{
 				return new FileCursor(text[(bar + 1)..], offset);

@@ -6,8 +6,8 @@ using System.Text.Json;
 namespace Jalnotia.Core.Logging.Panel.Sources;
 
 /// <summary>
-/// The JSON document that rides in a tail cursor: one stream id per app,
-/// Base64-encoded.
+/// The JSON document that rides in a tail cursor: one position per app (a
+/// stream id, or a file position), Base64-encoded.
 /// </summary>
 /// <remarks>
 /// Each app is tracked independently, so an app the panel learns about

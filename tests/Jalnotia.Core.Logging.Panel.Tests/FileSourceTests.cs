@@ -112,6 +112,24 @@ public sealed class FileSourceTests : IDisposable
     }
 
     [Fact]
+    public async Task StreamFollowsEveryAppAndReadsOnAcrossADayRollover()
+    {
+        await using var host = await StartAsync();
+
+        var events = await host.LiveEventsAsync("", () =>
+        {
+            Write("worker-20261211.ndjson", Event("2026-12-13T11:00:00Z", "worker", LogLevel.Warning, "worker live"));
+            // The end of api's day and the start of its next, both before the source polls again.
+            Write("api-20261213.ndjson", Event("2026-12-13T23:59:59Z", "api", LogLevel.Warning, "api last of the day"));
+            Write("api-20261214.ndjson", Event("2026-12-14T00:00:00Z", "api", LogLevel.Warning, "api first of the next"));
+            return Task.CompletedTask;
+        }, 3);
+
+        Assert.Equal(new[] { "api first of the next", "api last of the day", "worker live" },
+            events.Select(e => e.Data.GetProperty("message").GetString()).Order());
+    }
+
+    [Fact]
     public async Task ASinkInThisProcessWinsOverTheDirectoryVariable()
     {
         // A folder inside the test's own, which the source does not descend into.

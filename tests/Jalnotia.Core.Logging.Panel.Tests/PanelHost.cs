@@ -101,6 +101,11 @@ internal sealed class PanelHost : IAsyncDisposable
     /// </summary>
     public async Task<(string? Id, JsonElement Data)> NextLiveEventAsync(
         string query, Func<Task> write, string? lastEventId = null)
+        => (await LiveEventsAsync(query, write, 1, lastEventId))[0];
+
+    /// <summary>As <see cref="NextLiveEventAsync"/>, for the first <paramref name="count"/> "log" events.</summary>
+    public async Task<List<(string? Id, JsonElement Data)>> LiveEventsAsync(
+        string query, Func<Task> write, int count, string? lastEventId = null)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         using var request = new HttpRequestMessage(HttpMethod.Get, Mount + "/api/stream" + query);
@@ -111,6 +116,7 @@ internal sealed class PanelHost : IAsyncDisposable
         Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(timeout.Token));
 
+        var events = new List<(string? Id, JsonElement Data)>();
         string? id = null, name = null;
         while (await reader.ReadLineAsync(timeout.Token) is { } line)
         {
@@ -122,7 +128,11 @@ internal sealed class PanelHost : IAsyncDisposable
                 await write();
             }
             else if (line.StartsWith("data: ") && name == "log")
-                return (id, JsonDocument.Parse(line[6..]).RootElement.Clone());
+            {
+                events.Add((id, JsonDocument.Parse(line[6..]).RootElement.Clone()));
+                if (events.Count == count)
+                    return events;
+            }
         }
 
         throw new InvalidOperationException("the stream ended without a log event");
