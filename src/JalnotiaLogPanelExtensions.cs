@@ -95,6 +95,7 @@ public static class JalnotiaLogPanelExtensions
 
         var existing = services.GetService<StackExchange.Redis.IConnectionMultiplexer>();
         StackExchange.Redis.IConnectionMultiplexer? own = null;
+        var connecting = new Lock();
 
         StackExchange.Redis.IConnectionMultiplexer? Multiplexer()
         {
@@ -105,8 +106,11 @@ public static class JalnotiaLogPanelExtensions
                 return existing;
             }
             // Connects lazily on first use and caches the result; a failed connect returns null
-            // and is tried again on the next call.
-            return own ??= TryConnect(connection);
+            // and is tried again on the next call. Concurrent first calls wait for the one connect.
+            lock (connecting)
+            {
+                return own ??= TryConnect(connection);
+            }
         }
 
         // The Redis source is added even when the connection may later fail, so the panel lists it
