@@ -111,13 +111,14 @@ public sealed class FileLogSource : IJalnotiaLogSource
 				// A file the cursor does not name is followed from its current end, not replayed from
 				// offset 0, unless it replaces the app's earlier file: then the rest of that file is
 				// read first and the new one from its start.
-				if (position.Path != active)
+				if (position.Path == null)
 				{
-					if (position.Path != null)
-					{
-						lines.AddRange((await ReadFromAsync(position.Path, position.Offset, cancellationToken).ConfigureAwait(false)).Lines);
-					}
-					position = new FileCursor(active, position.Path != null ? 0 : await LengthAsync(active).ConfigureAwait(false));
+					position = new FileCursor(active, await LengthAsync(active).ConfigureAwait(false));
+				}
+				else if (position.Path != active)
+				{
+					lines.AddRange((await ReadFromAsync(position.Path, position.Offset, cancellationToken).ConfigureAwait(false)).Lines);
+					position = new FileCursor(active, 0);
 				}
 
 				var (read, next) = await ReadFromAsync(active, position.Offset, cancellationToken).ConfigureAwait(false);
