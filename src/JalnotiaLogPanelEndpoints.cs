@@ -159,7 +159,7 @@ internal static class JalnotiaLogPanelEndpoints
         // The scheme name must match the cookie scheme the host registered. A non-persistent
         // cookie ends the session when the browser closes.
         await context.SignInAsync(
-            "JalnotiaLogs",
+            JalnotiaLogsAuthDefaults.Scheme,
             JalnotiaLogsPrincipal.Create(account),
             new AuthenticationProperties { IsPersistent = false })
             .ConfigureAwait(false);
@@ -171,7 +171,7 @@ internal static class JalnotiaLogPanelEndpoints
 
     private static async Task SignOutAsync(HttpContext context, string prefix)
     {
-        await context.SignOutAsync("JalnotiaLogs").ConfigureAwait(false);
+        await context.SignOutAsync(JalnotiaLogsAuthDefaults.Scheme).ConfigureAwait(false);
         context.Response.Redirect(prefix + "/login");
     }
 

@@ -48,9 +48,9 @@ public static class JalnotiaLogPanelExtensions
         services.AddSingleton(sp => BuildSources(sp, options, configuration));
 
         services.AddAuthentication()
-            .AddCookie("JalnotiaLogs", cookie =>
+            .AddCookie(Auth.JalnotiaLogsAuthDefaults.Scheme, cookie =>
             {
-                cookie.Cookie.Name = ".JalnotiaLogs";
+                cookie.Cookie.Name = Auth.JalnotiaLogsAuthDefaults.CookieName;
                 cookie.Cookie.HttpOnly = true;
                 cookie.Cookie.IsEssential = true;
                 cookie.Cookie.SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax;
@@ -68,7 +68,7 @@ public static class JalnotiaLogPanelExtensions
         // The mount path is read when the cookie options are built, which is after
         // MapJalnotiaLogs has set it.
         services.PostConfigure<CookieAuthenticationOptions>(
-            "JalnotiaLogs",
+            Auth.JalnotiaLogsAuthDefaults.Scheme,
             cookie => cookie.Cookie.Path = mount.Value);
 
         return services;

@@ -20,10 +20,10 @@ internal static class JalnotiaLogsPrincipal
         // Passing the scheme as authentication type marks the identity as authenticated.
         var identity = new ClaimsIdentity(JalnotiaLogsAuthDefaults.Scheme);
 
-        // This claim type is ClaimTypes.Name, which ClaimsIdentity uses for Identity.Name, so
-        // UsernameAsync reads the username back through it.
+        // ClaimsIdentity uses ClaimTypes.Name for Identity.Name, so UsernameAsync reads the
+        // username back through it.
         identity.AddClaim(
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", account.Username));
+            new Claim(ClaimTypes.Name, account.Username));
 
         if (!string.IsNullOrWhiteSpace(account.DisplayName))
         {
