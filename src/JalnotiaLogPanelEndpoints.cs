@@ -64,7 +64,7 @@ internal static class JalnotiaLogPanelEndpoints
         // mount call rather than from the request.
         var html = PanelAssets.Text(asset)
             .Replace("{{title}}", System.Net.WebUtility.HtmlEncode(options.Title))
-            .Replace("{{base}}", prefix.Length == 0 ? string.Empty : prefix);
+            .Replace("{{base}}", prefix);
 
         context.Response.ContentType = "text/html; charset=utf-8";
         await context.Response.WriteAsync(html).ConfigureAwait(false);
@@ -102,10 +102,8 @@ internal static class JalnotiaLogPanelEndpoints
 
         var html = PanelAssets.Text("login.html")
             .Replace("{{title}}", System.Net.WebUtility.HtmlEncode(options.Title))
-            .Replace("{{base}}", prefix.Length == 0 ? string.Empty : prefix)
-            .Replace("{{error}}", string.IsNullOrEmpty(notice)
-                ? string.Empty
-                : System.Net.WebUtility.HtmlEncode(notice));
+            .Replace("{{base}}", prefix)
+            .Replace("{{error}}", System.Net.WebUtility.HtmlEncode(notice));
 
         context.Response.ContentType = "text/html; charset=utf-8";
         await context.Response.WriteAsync(html).ConfigureAwait(false);

@@ -221,7 +221,7 @@ public static class JalnotiaLogPanelExtensions
 
         // Surrounding whitespace and slashes are removed and one leading slash added, eg " logs/ "
         // becomes "/logs" and "//" becomes empty.
-        path = ("/" + path.Trim().Trim('/'));
+        path = "/" + path.Trim().Trim('/');
         return path == "/" ? string.Empty : path;
     }
 }
