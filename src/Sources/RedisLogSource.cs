@@ -115,8 +115,8 @@ public sealed class RedisLogSource : IJalnotiaLogSource
             var environment = valueSplit < 0 ? (string?)null : raw[(valueSplit + 1)..];
             // The last-seen number is read as DateTime ticks in UTC, not Unix milliseconds; an
             // unparsable value leaves last-seen null and the instance is never alive.
-            System.DateTime? lastSeen = long.TryParse(lastSeenPart, out var ms)
-                ? new System.DateTime(ms, System.DateTimeKind.Utc)
+            System.DateTime? lastSeen = long.TryParse(lastSeenPart, out var ticks)
+                ? new System.DateTime(ticks, System.DateTimeKind.Utc)
                 : null;
 
             record.Instances.Add(new JalnotiaLogInstance
