@@ -134,7 +134,7 @@ public static class JalnotiaLogsPasswordHasher
             {
                 0 => HashAlgorithmName.SHA1,
                 1 => HashAlgorithmName.SHA256,
-                2 => HashAlgorithmName.SHA512,
+                PrfSha512 => HashAlgorithmName.SHA512,
                 _ => default,
             };
 
