@@ -11,7 +11,7 @@ public interface IJalnotiaLogSource
     public Task<bool> IsAvailableAsync(CancellationToken cancellationToken);
     /// <summary>Distinct sources seen in the currently retained logs.</summary>
     public Task<IReadOnlyList<JalnotiaLogApp>> GetAppsAsync(CancellationToken cancellationToken);
-    /// <summary>Returns matching events, bounded by <see cref="LogQuery.Take"/>.</summary>
+    /// <summary>Returns matching events, bounded by <see cref="LogQuery.Limit"/>.</summary>
     public Task<IReadOnlyList<JalnotiaLogEvent>> QueryAsync(LogQuery query, CancellationToken cancellationToken);
     /// <summary>
     /// Every event strictly after <paramref name="cursor"/>, oldest first, for the live
@@ -19,7 +19,7 @@ public interface IJalnotiaLogSource
     /// </summary>
     /// <param name="query">Filters, reusing the history view's shape.</param>
     /// <param name="cursor">
-    /// Opaque high-water mark as returned by <see cref="JalnotiaLogPage.LatestCursor"/>;
+    /// Opaque high-water mark as returned by <see cref="JalnotiaLogTailItem.Cursor"/>;
     /// empty starts from now.
     /// </param>
     /// <param name="cancellationToken">Ends the stream.</param>
