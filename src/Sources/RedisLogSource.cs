@@ -88,7 +88,7 @@ public sealed class RedisLogSource : IJalnotiaLogSource
         var byName = names
             .Select(n => n.ToString())
             .Where(n => !string.IsNullOrEmpty(n))
-            .DistinctBy(n => n, System.StringComparer.OrdinalIgnoreCase)
+            .Distinct(System.StringComparer.OrdinalIgnoreCase)
             .ToDictionary(n => n, n => new JalnotiaLogApp { Name = n }, System.StringComparer.OrdinalIgnoreCase);
 
         foreach (var entry in registry)
